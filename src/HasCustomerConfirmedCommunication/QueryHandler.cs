@@ -1,0 +1,26 @@
+using Microsoft.EntityFrameworkCore;
+using MediatR;
+using PublisherBackend.CustomerCommunications.Contracts.HasCustomerConfirmedCommunication;
+using PublisherBackend.CustomerCommunications.Storage;
+
+namespace PublisherBackend.CustomerCommunications.HasCustomerConfirmedCommunication;
+
+public class QueryHandler(CustomerCommunicationDbContext dbContext) : IRequestHandler<Query, bool>
+{
+    private readonly CustomerCommunicationDbContext _dbContext = dbContext;
+
+    /// <summary>
+    /// True when at least one confirmed record of the requested type exists for this publisher and
+    /// customer.
+    /// </summary>
+    public Task<bool> Handle(Query request, CancellationToken cancellationToken)
+    {
+        // Deleted records are not filtered out here, so a deleted confirmed record still counts.
+        return _dbContext.CustomerCommunications
+            .Where(x => x.PublisherId == request.PublisherId)
+            .Where(x => x.CustomerId == request.CustomerId)
+            .Where(x => (int)x.Type == (int)request.Type)
+            .Where(x => x.IsConfirmed)
+            .AnyAsync(cancellationToken);
+    }
+}

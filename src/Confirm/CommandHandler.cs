@@ -7,6 +7,7 @@ using PublisherBackend.ConfigHub.Client;
 using PublisherBackend.CustomerCommunications.Contracts.Confirm;
 using PublisherBackend.CustomerCommunications.Helpers;
 using PublisherBackend.CustomerCommunications.Storage;
+using Core.Storage.EntityFrameworkCore;
 using PublisherBackend.Model.Enums;
 using PublisherBackend.Scenarios.Events;
 using AddVerificationCommand = PublisherBackend.CustomerCommunications.Contracts.ChannelVerificationCache.Add.Command;

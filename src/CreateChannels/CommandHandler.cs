@@ -7,6 +7,7 @@ using PublisherBackend.CustomerCommunications.Contracts;
 using PublisherBackend.CustomerCommunications.Storage;
 using PublisherBackend.CustomerCommunications.Storage.Models;
 using PublisherBackend.CustomerManagement.Contracts.UpdateCustomer;
+using Command = PublisherBackend.CustomerCommunications.Contracts.CreateChannels.Command;
 using PublisherBackend.Model.Enums;
 
 

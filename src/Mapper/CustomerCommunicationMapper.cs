@@ -9,7 +9,7 @@ public static class CustomerCommunicationMapper
     /// <summary>
     /// Value is passed both as raw JSON text and as a typed definition chosen by Type.
     /// </summary>
-    public static CustomerCommunication Map(DbCustomerCommunication entity)
+    public static CustomerCommunication Map(this DbCustomerCommunication entity)
     {
         return new CustomerCommunication(
             entity.Id,

@@ -1,6 +1,7 @@
 // The library's example host: a new customer of the publisher in appsettings.json gets an email channel,
 // confirms it with the code from the verification link, gets a phone channel, and lists both.
 using System.Web;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PublisherBackend.CustomerCommunications.Contracts;
 using PublisherBackend.CustomerCommunications.Example;
@@ -35,4 +36,4 @@ await provider.Send(new PublisherBackend.CustomerCommunications.Contracts.Create
 var page = await provider.Send(new PublisherBackend.CustomerCommunications.Contracts.GetPage.Query(publisherId, customerId));
 Console.WriteLine($"Channels of customer {customerId} ({page.Total}):");
 foreach (var channel in page)
-    Console.WriteLine($"  {channel.Type}: {channel.Value} confirmed: {channel.IsConfirmed}");
+    Console.WriteLine($"  {channel.Type}: {JObject.Parse(channel.Value).ToString(Formatting.None)} confirmed: {channel.IsConfirmed}");

@@ -78,7 +78,7 @@ public class ChannelTests
     public async Task GetPage_lists_email_then_phone_then_telegram_and_cuts_the_page()
     {
         var (publisherId, customerId) = NewCustomer();
-        await Store(publisherId, customerId, Telegram("tg"), Phone("+1", "555"), Email("a@example.com"));
+        await StoreChannels(publisherId, customerId, Telegram("tg"), Phone("+1", "555"), Email("a@example.com"));
 
         var all = await Send(new Contracts.GetPage.Query(publisherId, customerId));
         Assert.Equal([CustomerCommunicationType.Email, CustomerCommunicationType.Phone, CustomerCommunicationType.Telegram], all.Select(x => x.Type));
@@ -96,7 +96,7 @@ public class ChannelTests
     public async Task Update_stores_the_new_value_unconfirmed_and_is_blocked_during_the_cooldown()
     {
         var (publisherId, customerId) = NewCustomer();
-        var email = (await Store(publisherId, customerId, Email("a@example.com"))).Single();
+        var email = (await StoreChannels(publisherId, customerId, Email("a@example.com"))).Single();
         await Send(new Contracts.SetEmailAsVerified.Command(publisherId, customerId, "a@example.com"));
 
         var updated = await Send(new Update.Command(email.Id, publisherId, customerId, Email("b@example.com").Def));
@@ -117,9 +117,9 @@ public class ChannelTests
     public async Task UpdateChannelsNoChecks_upserts_one_row_per_type()
     {
         var (publisherId, customerId) = NewCustomer();
-        await Store(publisherId, customerId, Email("a@example.com"), Phone("+1", "555"));
+        await StoreChannels(publisherId, customerId, Email("a@example.com"), Phone("+1", "555"));
 
-        var result = await Store(publisherId, customerId, Email("b@example.com"));
+        var result = await StoreChannels(publisherId, customerId, Email("b@example.com"));
 
         var rows = Rows(publisherId, customerId);
         Assert.Equal(2, rows.Count);
@@ -162,8 +162,8 @@ public class ChannelTests
     {
         var (publisherId, customerId) = NewCustomer();
         var (_, otherId) = NewCustomer(publisherId);
-        await Store(publisherId, customerId, Phone("+1", "555"), Telegram("tg"));
-        await Store(publisherId, otherId, Phone("+1", "555"));
+        await StoreChannels(publisherId, customerId, Phone("+1", "555"), Telegram("tg"));
+        await StoreChannels(publisherId, otherId, Phone("+1", "555"));
 
         await Send(new Contracts.DeleteCustomerCommunications.Command(publisherId, customerId));
 

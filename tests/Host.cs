@@ -43,7 +43,7 @@ public static class Host
         => Send(new Contracts.Create.Command(publisherId, customerId, channel, isConfirmed));
 
     /// <summary>Stores channels without starting a verification or its cooldown.</summary>
-    public static Task<List<CustomerCommunication>> Store(Guid publisherId, string customerId, params CommunicationChannel[] channels)
+    public static Task<List<CustomerCommunication>> StoreChannels(Guid publisherId, string customerId, params CommunicationChannel[] channels)
         => Send(new Contracts.UpdateChannelsNoChecks.Command(publisherId, customerId, channels));
 
     /// <summary>All of the customer's rows as stored, soft-deleted ones included, oldest first.</summary>

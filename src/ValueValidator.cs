@@ -26,17 +26,17 @@ public class ValueValidator : AbstractValidator<CommunicationChannel>
                 switch (request.Type)
                 {
                     case CustomerCommunicationType.Phone:
-                        var phoneDef = request.Def.ToObject<DefPhone>();
+                        var phoneDef = request.Def?.ToObject<DefPhone>();
                         isValid = phoneDef != null && !string.IsNullOrEmpty(phoneDef.Code) && !string.IsNullOrEmpty(phoneDef.Number);
                         break;
                     
                     case CustomerCommunicationType.Telegram:
-                        var telegramDef = request.Def.ToObject<DefTelegram>();
+                        var telegramDef = request.Def?.ToObject<DefTelegram>();
                         isValid = telegramDef != null && !string.IsNullOrEmpty(telegramDef.Id);
                         break;
                     
                     case CustomerCommunicationType.Email:
-                        var emailDef = request.Def.ToObject<DefEmail>();
+                        var emailDef = request.Def?.ToObject<DefEmail>();
                         
                         try
                         {

@@ -39,6 +39,7 @@ public class ChannelTests
         Assert.Equal("notFound", await Error("not-a-customer", Email("a@example.com")));
         Assert.Equal("invalid", await Error(customerId, Email("not an address")));
         Assert.Equal("invalid", await Error(customerId, Phone("", "555")));
+        Assert.Equal("invalid", await Error(customerId, new() { Type = CustomerCommunicationType.Email, Def = null! }));
         Assert.Empty(Rows(publisherId, customerId));
     }
 
@@ -57,6 +58,11 @@ public class ChannelTests
         var customer = Customers.Get(publisherId, customerId);
         Assert.Equal(("+44", "777", "second@example.com"), (customer.PhoneCode, customer.PhoneNumber, customer.Email));
         Assert.Equal("first@example.com", Events(customerId, ValidationRequested).Single().Definition["Email"]!.ToString());
+
+        var unhandled = new Contracts.CommunicationChannel { Type = (CustomerCommunicationType)99, Def = Telegram("new").Def };
+        await Assert.ThrowsAsync<ArgumentOutOfRangeException>(
+            () => Send(new Contracts.CreateChannels.Command(publisherId, customerId, [unhandled])));
+        Assert.Equal(3, Rows(publisherId, customerId).Count(x => x.DeletedAt == null));
     }
 
     [Fact]

@@ -86,14 +86,17 @@ public class VerificationTests
     }
 
     [Fact]
-    public async Task HasCustomerConfirmedCommunication_is_true_only_for_a_confirmed_type()
+    public async Task HasCustomerConfirmedCommunication_is_true_only_for_a_confirmed_type_not_deleted()
     {
         var (publisherId, customerId) = NewCustomer();
-        await CreateChannel(publisherId, customerId, Email("a@example.com"), isConfirmed: true);
+        var email = await CreateChannel(publisherId, customerId, Email("a@example.com"), isConfirmed: true);
         await CreateChannel(publisherId, customerId, Phone("+1", "555"));
 
         Assert.True(await Send(new Contracts.HasCustomerConfirmedCommunication.Query(publisherId, customerId, CustomerCommunicationType.Email)));
         Assert.False(await Send(new Contracts.HasCustomerConfirmedCommunication.Query(publisherId, customerId, CustomerCommunicationType.Phone)));
+
+        await Send(new Contracts.Delete.Command(email.Id, publisherId));
+        Assert.False(await Send(new Contracts.HasCustomerConfirmedCommunication.Query(publisherId, customerId, CustomerCommunicationType.Email)));
     }
 
     [Fact]

@@ -35,8 +35,7 @@ public sealed class CommandHandler : AsyncRequestHandler<Command>
     
     protected override async Task Handle(Command request, CancellationToken cancellationToken)
     {
-        // All failures, including unknown channel types, are logged and swallowed, so callers
-        // never see an exception from this handler.
+        // All failures, including unknown channel types, are logged and passed on to the caller.
         try
         {
             // Unlike the delete handlers, this query does not exclude already-deleted rows, so
@@ -110,18 +109,18 @@ public sealed class CommandHandler : AsyncRequestHandler<Command>
                 }
             }
 
+            await _dbContext.SaveChangesAsync(cancellationToken);
+
             // Phone is sent only when both code and number are present; email alone is enough to
             // send.
             if ((!string.IsNullOrEmpty(updateCustomerCommand.PhoneCode) &&
                  !string.IsNullOrEmpty(updateCustomerCommand.PhoneNumber)) ||
                 (!string.IsNullOrEmpty(updateCustomerCommand.Email)))
             {
-                // This runs before SaveChangesAsync, so the customer can be updated even if saving
-                // channels later fails.
+                // This runs after SaveChangesAsync, so the customer is not updated when saving
+                // channels fails.
                 await _mediator.Send(updateCustomerCommand, cancellationToken);
             }
-            
-            await _dbContext.SaveChangesAsync(cancellationToken);
 
             // Runs after saving so the new email row has its stored Id for the verify command.
             await SendEmailVerifyRequest(newCommunications);
@@ -133,6 +132,7 @@ public sealed class CommandHandler : AsyncRequestHandler<Command>
                 request.CustomerId, 
                 request.PublisherId,
                 ex);
+            throw;
         }
     }
 

@@ -1,3 +1,4 @@
+using Core.Storage.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;
 using MediatR;
 using PublisherBackend.CustomerCommunications.Contracts.HasCustomerConfirmedCommunication;
@@ -10,13 +11,13 @@ public class QueryHandler(CustomerCommunicationDbContext dbContext) : IRequestHa
     private readonly CustomerCommunicationDbContext _dbContext = dbContext;
 
     /// <summary>
-    /// True when at least one confirmed record of the requested type exists for this publisher and
-    /// customer.
+    /// True when at least one confirmed, not-deleted record of the requested type exists for this
+    /// publisher and customer.
     /// </summary>
     public Task<bool> Handle(Query request, CancellationToken cancellationToken)
     {
-        // Deleted records are not filtered out here, so a deleted confirmed record still counts.
         return _dbContext.CustomerCommunications
+            .NotDeleted()
             .Where(x => x.PublisherId == request.PublisherId)
             .Where(x => x.CustomerId == request.CustomerId)
             .Where(x => (int)x.Type == (int)request.Type)

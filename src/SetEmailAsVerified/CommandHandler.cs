@@ -21,7 +21,7 @@ public class CommandHandler(CustomerCommunicationDbContext dbContext) : AsyncReq
             .FirstOrDefaultAsync(x =>
                 x.CustomerId == request.CustomerId &&
                 x.PublisherId == request.PublisherId && 
-                x.Type == (int)Model.Enums.CustomerCommunicationType.Email &&
+                x.Type == Model.Enums.CustomerCommunicationType.Email &&
                 EF.Functions.JsonContains(
                     x.Value, 
                     string.Format("{{\"email\": \"{0}\"}}", request.Email)), 

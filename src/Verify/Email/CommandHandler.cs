@@ -5,6 +5,7 @@ using FluentValidation.Results;
 using MediatR;
 using Core.Exceptions;
 using Core.Locking;
+using Core.Storage.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using PublisherBackend.ConfigHub.Client;
@@ -56,6 +57,7 @@ public class CommandHandler : AsyncRequestHandler<Command>
         var timeout = communicationChannelsVerificationConfig.Timeout ?? _communicationChannelsVerificationConfig.Email.Timeout;
         
         var entity = await _dbContext.CustomerCommunications
+                         .NotDeleted()
                          .FirstOrDefaultAsync(x => x.PublisherId == request.PublisherId && x.Id == request.Id, cancellationToken)
                      ?? throw new NotFoundException();
 
@@ -73,8 +75,9 @@ public class CommandHandler : AsyncRequestHandler<Command>
         }
 
         // Between IsLocked and this call another request can take the lock; a null result is
-        // tolerated and the send still goes ahead.
-        var lockObject = await _lockManager.TryAcquireNonDisposable(lockId, ttl: timeout.ToTtl());
+        // reported as "isBlocked" too.
+        var lockObject = await _lockManager.TryAcquireNonDisposable(lockId, ttl: timeout.ToTtl())
+                         ?? throw new ValidationException(new[] { new ValidationFailure("@", "isBlocked") });
         try
         {
             var channel = CustomerCommunicationMapper.Map(entity);

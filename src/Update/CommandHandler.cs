@@ -15,14 +15,14 @@ using FluentValidation;
 
 namespace PublisherBackend.CustomerCommunications.Update;
 
-public class QueryHandler : IRequestHandler<Command, CustomerCommunication>
+public class CommandHandler : IRequestHandler<Command, CustomerCommunication>
 {
     private readonly CustomerCommunicationDbContext _dbContext;
     private readonly IMediator _mediator;
     private readonly IConfigHubClient _configHub;
 
 
-    public QueryHandler(CustomerCommunicationDbContext dbContext, IMediator mediator, IConfigHubClient configHub)
+    public CommandHandler(CustomerCommunicationDbContext dbContext, IMediator mediator, IConfigHubClient configHub)
     {
         _dbContext = dbContext;
         _mediator = mediator;

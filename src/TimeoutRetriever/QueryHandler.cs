@@ -22,7 +22,7 @@ public class QueryHandler(ILockManager lockManager, IRedisDatabaseProvider cache
             ? CacheKeyBuilder.GetEmailLockId(request.PublisherId, request.CustomerId)
             : string.Empty;
         
-        double? timoutInSeconds = default;
+        double? timeoutInSeconds = default;
 
         // Only email has a lock key; other types skip the lock check and return null.
         if (!string.IsNullOrEmpty(lockId) && await _lockManager.IsLocked(lockId))
@@ -31,9 +31,9 @@ public class QueryHandler(ILockManager lockManager, IRedisDatabaseProvider cache
 
             // KeyTimeToLive gives null for a missing or non-expiring key, so the result stays null
             // then.
-            timoutInSeconds = lastAttemptKeyTimeToLive?.TotalSeconds;
+            timeoutInSeconds = lastAttemptKeyTimeToLive?.TotalSeconds;
         }
 
-        return timoutInSeconds;
+        return timeoutInSeconds;
     }
 }

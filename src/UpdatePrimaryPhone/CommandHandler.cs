@@ -30,13 +30,13 @@ public class CommandHandler : AsyncRequestHandler<Command>
         // The old phone is serialized the same way stored values are, so the containment test
         // below matches only a row whose stored JSON includes this exact shape.
         var communicationDef = DbCustomerCommunication.SerializeChannel(CustomerCommunicationType.Phone, JObject.FromObject(request.OldPhone));
-        var communications = await _dbContext.CustomerCommunications
+        var communication = await _dbContext.CustomerCommunications
             .NotDeleted()
             .Where(x => x.PublisherId == request.PublisherId && x.Type == CustomerCommunicationType.Phone)
             .Where(x => EF.Functions.JsonContains(x.Value, JsonConvert.SerializeObject(communicationDef)))
             .FirstOrDefaultAsync(cancellationToken);
 
-        if (communications == null)
+        if (communication == null)
         {
             throw new NotFoundException();
         }
@@ -44,14 +44,14 @@ public class CommandHandler : AsyncRequestHandler<Command>
         // The customer record is updated first; if this send throws, no communication row has been
         // created or deleted yet.
         await _mediator.Send(new CustomerManagement.Contracts.UpdateCustomer.Phone.Command(
-            communications.CustomerId,
+            communication.CustomerId,
             request.PublisherId,
             request.NewPhone.Code,
             request.NewPhone.Number));
 
         // The new channel is created before the old one is deleted, so a failure here leaves the
         // old phone row still in place.
-        await _mediator.Send(new Contracts.Create.Command(request.PublisherId, communications.CustomerId, new CommunicationChannel()
+        await _mediator.Send(new Contracts.Create.Command(request.PublisherId, communication.CustomerId, new CommunicationChannel()
         {
             Type = CustomerCommunicationType.Phone,
             Def = JObject.FromObject(request.NewPhone)
@@ -59,6 +59,6 @@ public class CommandHandler : AsyncRequestHandler<Command>
 
         // Deletion uses the row found by value, not any row of type Phone, so other phone rows of
         // the publisher are left alone.
-        await _mediator.Send(new Contracts.Delete.Command(communications.Id, request.PublisherId));
+        await _mediator.Send(new Contracts.Delete.Command(communication.Id, request.PublisherId));
     }
 }

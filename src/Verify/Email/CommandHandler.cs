@@ -32,13 +32,13 @@ public class CommandHandler : AsyncRequestHandler<Command>
     public CommandHandler(
         CustomerCommunicationDbContext dbContext,
         IConfigHubClient configHub,
-        IOptions<CommunicationChannelsVerificationConfig> customerOptions,
+        IOptions<CommunicationChannelsVerificationConfig> defaultOptions,
         ICommunicationVerificationHelper verificationHelper,
         ILockManager lockManager)
     {
         _dbContext = dbContext;
         _configHub = configHub;
-        _communicationChannelsVerificationConfig = customerOptions.Value;
+        _communicationChannelsVerificationConfig = defaultOptions.Value;
         _verificationHelper = verificationHelper;
         _lockManager = lockManager;
     }
@@ -47,14 +47,14 @@ public class CommandHandler : AsyncRequestHandler<Command>
     {
         var fromConfig = await _configHub.GetValue<CommunicationChannelsVerificationConfig>("customerManagement.communicationChannelsVerification", request.PublisherId);
         // Per-publisher settings take priority over the application defaults.
-        var communicationChannelsVerificationConfig = fromConfig?.Email ?? _communicationChannelsVerificationConfig.Email;
+        var emailVerificationConfig = fromConfig?.Email ?? _communicationChannelsVerificationConfig.Email;
 
-        if (!communicationChannelsVerificationConfig.IsEnabled)
+        if (!emailVerificationConfig.IsEnabled)
             return;
 
         // The lock lifetime doubles as the cooldown: a new request for the same customer is
         // rejected until it expires.
-        var timeout = communicationChannelsVerificationConfig.Timeout ?? _communicationChannelsVerificationConfig.Email.Timeout;
+        var timeout = emailVerificationConfig.Timeout ?? _communicationChannelsVerificationConfig.Email.Timeout;
         
         var entity = await _dbContext.CustomerCommunications
                          .NotDeleted()

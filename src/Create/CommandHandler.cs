@@ -30,7 +30,7 @@ namespace PublisherBackend.CustomerCommunications.Create
 				.FirstOrDefaultAsync(
 					x => x.PublisherId == request.PublisherId &&
 					     x.CustomerId == request.CustomerId &&
-					     (int)x.Type == (int)request.Channel.Type &&
+					     x.Type == request.Channel.Type &&
 					     EF.Functions.JsonContains(x.Value, communicationDef),
 					cancellationToken);
 			

@@ -1,7 +1,6 @@
 using MediatR;
 using Microsoft.Extensions.Logging;
 using Microsoft.EntityFrameworkCore;
-using Newtonsoft.Json.Linq;
 using PublisherBackend.CustomerCommunications.Contracts.CreateChannels;
 using PublisherBackend.CustomerCommunications.Contracts;
 using PublisherBackend.CustomerCommunications.Storage;
@@ -78,7 +77,7 @@ public sealed class CommandHandler : AsyncRequestHandler<Command>
                 switch (channel.Type)
                 {
                     case CustomerCommunicationType.Phone:
-                        var phoneDef = ((JToken)channel.Def).ToObject<DefPhone>();
+                        var phoneDef = channel.Def.ToObject<DefPhone>();
                         if (phoneDef != null)
                         {
                             // With several phone or email channels, the last one in the request
@@ -94,7 +93,7 @@ public sealed class CommandHandler : AsyncRequestHandler<Command>
                     case CustomerCommunicationType.Telegram:
                         break;
                     case CustomerCommunicationType.Email:
-                        var emailDef = ((JToken)channel.Def).ToObject<DefEmail>();
+                        var emailDef = channel.Def.ToObject<DefEmail>();
                         if (emailDef != null)
                         {
                             updateCustomerCommand = updateCustomerCommand with

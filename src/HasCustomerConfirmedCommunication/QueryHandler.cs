@@ -20,7 +20,7 @@ public class QueryHandler(CustomerCommunicationDbContext dbContext) : IRequestHa
             .NotDeleted()
             .Where(x => x.PublisherId == request.PublisherId)
             .Where(x => x.CustomerId == request.CustomerId)
-            .Where(x => (int)x.Type == (int)request.Type)
+            .Where(x => x.Type == request.Type)
             .Where(x => x.IsConfirmed)
             .AnyAsync(cancellationToken);
     }

@@ -90,7 +90,7 @@ public class CommandHandler : AsyncRequestHandler<Command>
         }
         finally
         {
-            lockObject?.Dispose();
+            lockObject.Dispose();
         }
     }
 }
